@@ -668,7 +668,6 @@ namespace BPListParser
                             } while (!xmlLines[lineCount].Contains("</set>"));
 
                             tempDictionary.Add(key, HandleXMLSet(valueString));
-                            lineCount++;
                             break;
 
                     }
@@ -756,8 +755,8 @@ namespace BPListParser
                         tempArray.Add(tempLine.Substring(8, tempLine.Length - 17));
                         lineCount++;
                         break;
-                    case "<float>":
-                        tempArray.Add(tempLine.Substring(8, tempLine.Length - 17));
+                    case "<real>":
+                        tempArray.Add(tempLine.Substring(6, tempLine.Length - 13));
                         lineCount++;
                         break;
                     case "<integer>":
@@ -836,7 +835,7 @@ namespace BPListParser
             List<object> tempArray = new List<object>();
             
             string tempLine = xmlLines[lineCount].Trim();
-            string rest = tempLine.Substring(tempLine.IndexOf(' '));
+            string rest = tempLine.Substring(1 + customType.Length);
             if (!rest.StartsWith(">"))
             {
                 rest = rest.Substring(1);
@@ -916,7 +915,6 @@ namespace BPListParser
                         }
                         else
                         {
-                            lineCount++;
                             Dictionary<string, object> customObject = new Dictionary<string, object>();
                             customObject.Add(customType2, CreateCustomXMLArray(customType2, tabs));
                             tempArray.Add(customObject);
