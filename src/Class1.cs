@@ -109,7 +109,7 @@ namespace BPListParser
                     {
                         if (splitted.Count() == counter && (((Dictionary<string, object>)node).ContainsKey(individualKey + " (alternate)")) && prioritizeString)
                         {
-                            return ((Dictionary<string, object>)node).Last();
+                            return ((Dictionary<string, object>)node)[individualKey + " (alternate)"];
                         }
                         else
                         {
