@@ -56,7 +56,7 @@ namespace BPListParser
             {
                 fileContents = File.ReadAllBytes(fromFile);
             }
-            CheckHeader(Encoding.ASCII.GetString(fileContents, 0, 8));
+            CheckHeader(Encoding.ASCII.GetString(fileContents, 0, Math.Min(8, fileContents.Length)));
         }
         void CheckHeader(string header)
         {
@@ -469,6 +469,8 @@ namespace BPListParser
                     return bytes[0];
                 case 2:
                     return Convert.ToInt32(BitConverter.ToUInt16((bytes.Reverse()).ToArray(), 0));
+                case 4:
+                    return Convert.ToInt32(BitConverter.ToUInt32((bytes.Reverse()).ToArray(), 0));
                 default:
                     return 0;
             }
@@ -523,7 +525,7 @@ namespace BPListParser
                             do
                             {
                                 lineCount++;
-                                string temp2String = xmlLines[lineCount].ToString();
+                                string temp2String = "\n" + xmlLines[lineCount].ToString();
                                 if (temp2String.EndsWith("</string>"))
                                 {
                                     tempString += temp2String.Substring(0, temp2String.Length - 9);
@@ -531,15 +533,15 @@ namespace BPListParser
                                 }
                                 else
                                 {
-                                    if (temp2String == "")
-                                    {
-                                        temp2String += "\n";
-                                    }
                                     tempString += temp2String;
                                 }
                             } while (endOfString == false);
                             tempDictionary.Add(keyString, tempString);
                         }
+                        lineCount++;
+                        break;
+                    case "<string/>":
+                        tempDictionary.Add(keyString, "");
                         lineCount++;
                         break;
                     case "<integer>":
@@ -622,7 +624,7 @@ namespace BPListParser
                             lineCount++;
                             break;
                         case "float":     //assume floating point
-                            tempDictionary.Add(key, Double.Parse(value));
+                            tempDictionary.Add(key, Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
                             lineCount++;
                             break;
                         case "long":     //assume a long value
@@ -661,11 +663,11 @@ namespace BPListParser
                             //valueString will contain the lines of all child tags of <set>
                             List<string> valueString = new List<string>();
                             lineCount++;
-                            do
+                            while (!xmlLines[lineCount].Contains("</set>"))
                             {
                             valueString.Add(xmlLines[lineCount]);
                             lineCount++;
-                            } while (!xmlLines[lineCount].Contains("</set>"));
+                            }
 
                             tempDictionary.Add(key, HandleXMLSet(valueString));
                             break;
@@ -752,7 +754,17 @@ namespace BPListParser
                         lineCount++;
                         break;
                     case "<string>":
-                        tempArray.Add(tempLine.Substring(8, tempLine.Length - 17));
+                        string arrayString = tempLine.Substring(8);
+                        while (!arrayString.EndsWith("</string>"))
+                        {
+                            lineCount++;
+                            arrayString += "\n" + xmlLines[lineCount];
+                        }
+                        tempArray.Add(arrayString.Substring(0, arrayString.Length - 9));
+                        lineCount++;
+                        break;
+                    case "<string/>":
+                        tempArray.Add("");
                         lineCount++;
                         break;
                     case "<real>":
@@ -870,11 +882,17 @@ namespace BPListParser
                         lineCount++;
                         break;
                     case "<string>":
-                        tempArray.Add(tempLine.Substring(8, tempLine.Length - 17));
+                        string customString = tempLine.Substring(8);
+                        while (!customString.EndsWith("</string>"))
+                        {
+                            lineCount++;
+                            customString += "\n" + xmlLines[lineCount];
+                        }
+                        tempArray.Add(customString.Substring(0, customString.Length - 9));
                         lineCount++;
                         break;
                     case "<float>":
-                        tempArray.Add(tempLine.Substring(8, tempLine.Length - 17));
+                        tempArray.Add(tempLine.Substring(7, tempLine.Length - 15));
                         lineCount++;
                         break;
                     case "<integer>":

@@ -8,6 +8,7 @@ using Xunit;
 // types.plist, many.plist and embedded.plist were written by Python's plistlib (binary format):
 // types.plist holds one value of each type, many.plist 300 strings (two-byte references),
 // embedded.plist the data values "bin" (a binary plist) and "xml" (an XML plist).
+// wide.plist was written by hand with four-byte references: {"k": ["a", "b"]}.
 public class PlistTests
 {
     internal static Class1 Parse(byte[] bytes, bool proto = false, bool alts = false)
@@ -48,13 +49,14 @@ public class PlistTests
     }
 
     [Fact]
-    public void TwoByteReferencesReachEveryObject()
+    public void WideReferencesReachEveryObject()
     {
         Class1 parser = Parse(File.ReadAllBytes("many.plist"));
         List<object> items = (List<object>)parser.FindKey("items", false);
 
         Assert.Equal(300, items.Count);
         Assert.Equal("s299", items[299]);
+        Assert.Equal("b", Parse(File.ReadAllBytes("wide.plist")).FindKey("k\\1", false));
     }
 
     [Fact]
@@ -73,7 +75,8 @@ public class PlistTests
     {
         Class1 parser = Parse(Xml("<!DOCTYPE plist>\n<plist version=\"1.0\">\n<dict>\n"
             + "\t<key>text</key>\n\t<string>one</string>\n"
-            + "\t<key>lines</key>\n\t<string>first\n\nsecond</string>\n"
+            + "\t<key>lines</key>\n\t<string>first\n\nsecond\nthird</string>\n"
+            + "\t<key>empty</key>\n\t<string/>\n"
             + "\t<key>int</key>\n\t<integer>-42</integer>\n"
             + "\t<key>real</key>\n\t<real>2.5</real>\n"
             + "\t<key>date</key>\n\t<date>2020-01-02T03:04:05Z</date>\n"
@@ -81,11 +84,12 @@ public class PlistTests
             + "\t<key>data</key>\n\t<data>AAEC</data>\n"
             + "\t<key>long</key>\n\t<data>\n\tAAECAwQFBgcI\n\tCQoLDA0ODxA=\n\t</data>\n"
             + "\t<key>nested</key>\n\t<dict>\n\t\t<key>inner</key>\n\t\t<string>value</string>\n\t</dict>\n"
-            + "\t<key>list</key>\n\t<array>\n\t\t<string>a</string>\n\t\t<dict>\n\t\t\t<key>x</key>\n\t\t\t<integer>7</integer>\n\t\t</dict>\n\t</array>\n"
+            + "\t<key>list</key>\n\t<array>\n\t\t<string>a\nb</string>\n\t\t<dict>\n\t\t\t<key>x</key>\n\t\t\t<integer>7</integer>\n\t\t</dict>\n\t\t<string/>\n\t</array>\n"
             + "\t<key>last</key>\n\t<string>end</string>\n</dict>\n</plist>\n"));
 
         Assert.Equal("one", parser.FindKey("text", false));
-        Assert.Equal("first\nsecond", parser.FindKey("lines", false));
+        Assert.Equal("first\n\nsecond\nthird", parser.FindKey("lines", false));
+        Assert.Equal("", parser.FindKey("empty", false));
         Assert.Equal("-42", parser.FindKey("int", false));
         Assert.Equal("2.5", parser.FindKey("real", false));
         Assert.Equal("2020-01-02T03:04:05Z", parser.FindKey("date", false));
@@ -94,7 +98,9 @@ public class PlistTests
         Assert.Equal(new byte[] { 0, 1, 2 }, parser.FindKey("data", false));
         Assert.Equal(17, ((byte[])parser.FindKey("long", false)).Length);
         Assert.Equal("value", parser.FindKey("nested\\inner", false));
+        Assert.Equal("a\nb", parser.FindKey("list\\0", false));
         Assert.Equal("7", parser.FindKey("list\\1\\x", false));
+        Assert.Equal("", parser.FindKey("list\\2", false));
         Assert.Equal("end", parser.FindKey("last", false));
     }
 

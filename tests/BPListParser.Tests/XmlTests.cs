@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using BPListParser;
 using Xunit;
 
@@ -7,7 +8,10 @@ public class XmlTests
     [Fact]
     public void SharedPreferencesKeepEveryEntryWithItsType()
     {
-        // a <set> in the middle must not swallow the next entry, nor one at the end run past </map>
+        // a <set> in the middle must not swallow the next entry, nor one at the end run past </map>;
+        // a float reads the same under a culture whose decimal separator is a comma
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         Class1 parser = PlistTests.Parse(PlistTests.Xml("<map>\n"
             + "    <string name=\"user\">alice</string>\n"
             + "    <set name=\"tags\">\n        <string>a</string>\n        <string>b</string>\n    </set>\n"
@@ -16,6 +20,7 @@ public class XmlTests
             + "    <long name=\"big\" value=\"9000000000\" />\n"
             + "    <float name=\"ratio\" value=\"0.5\" />\n"
             + "    <set name=\"last\">\n        <string>z</string>\n    </set>\n</map>\n"));
+        CultureInfo.CurrentCulture = culture;
 
         Assert.Equal(new Dictionary<object, object>
         {
@@ -44,7 +49,7 @@ public class XmlTests
         Class1 parser = PlistTests.Parse(PlistTests.Xml("<settings version=\"2\">\n"
             + "    <setting id=\"1\" name=\"wifi\" />\n"
             + "    <group>\n        <item key=\"a\" />\n    </group>\n"
-            + "    <group>\n        <string>first</string>\n        <item key=\"c\" />\n    </group>\n"
+            + "    <group>\n        <string>first\nline</string>\n        <float>1.5</float>\n        <item key=\"c\" />\n    </group>\n"
             + "    <setting id=\"2\" name=\"bt\" />\n</settings>\n"));
 
         Assert.Equal(new List<object>
@@ -52,7 +57,7 @@ public class XmlTests
             new Dictionary<string, object> { { "version", "2" } },
             new Dictionary<string, object> { { "id", "1" }, { "name", "wifi" } },
             new Dictionary<string, object> { { "group", new List<object> { new Dictionary<string, object> { { "key", "a" } } } } },
-            new Dictionary<string, object> { { "group", new List<object> { "first", new Dictionary<string, object> { { "key", "c" } } } } },
+            new Dictionary<string, object> { { "group", new List<object> { "first\nline", "1.5", new Dictionary<string, object> { { "key", "c" } } } } },
             new Dictionary<string, object> { { "id", "2" }, { "name", "bt" } },
         }, parser.ReturnEntireDictionary());
     }
