@@ -725,6 +725,18 @@ namespace BPListParser
             return embeddedPList(convertedBase64);
         }
 
+        //A <string> may span several lines; its line breaks are kept
+        string CreateXMLString(string tempLine)
+        {
+            string tempString = tempLine.Substring(8);
+            while (!tempString.EndsWith("</string>"))
+            {
+                lineCount++;
+                tempString += "\n" + xmlLines[lineCount];
+            }
+            return tempString.Substring(0, tempString.Length - 9);
+        }
+
         List<object> CreateXMLArray(int tabs)
         {
             int expectedTabs = tabs + 1;
@@ -754,13 +766,7 @@ namespace BPListParser
                         lineCount++;
                         break;
                     case "<string>":
-                        string arrayString = tempLine.Substring(8);
-                        while (!arrayString.EndsWith("</string>"))
-                        {
-                            lineCount++;
-                            arrayString += "\n" + xmlLines[lineCount];
-                        }
-                        tempArray.Add(arrayString.Substring(0, arrayString.Length - 9));
+                        tempArray.Add(CreateXMLString(tempLine));
                         lineCount++;
                         break;
                     case "<string/>":
@@ -882,13 +888,7 @@ namespace BPListParser
                         lineCount++;
                         break;
                     case "<string>":
-                        string customString = tempLine.Substring(8);
-                        while (!customString.EndsWith("</string>"))
-                        {
-                            lineCount++;
-                            customString += "\n" + xmlLines[lineCount];
-                        }
-                        tempArray.Add(customString.Substring(0, customString.Length - 9));
+                        tempArray.Add(CreateXMLString(tempLine));
                         lineCount++;
                         break;
                     case "<float>":
