@@ -238,10 +238,10 @@ namespace BPListParser
                 int offset = 1;
                 char msb = headerHex[0];
                 char lsb = headerHex[1];
-                int intMSB = int.Parse(lsb.ToString(), System.Globalization.NumberStyles.HexNumber);
+                int intLSB = int.Parse(lsb.ToString(), System.Globalization.NumberStyles.HexNumber);
                 if (msb != '0')
                 {
-                    if (intMSB > 14)
+                    if (intLSB > 14)
                     {
                         byte[] extendedOBJLength = new byte[1];
                         Array.Copy(fileContents, (long)offsetTable[offsetPosition] + 1, extendedOBJLength, 0, 1);
@@ -258,14 +258,14 @@ namespace BPListParser
                     }
                     else
                     {
-                        itemLength = intMSB;
+                        itemLength = intLSB;
                     }
                 }
 
                 switch (headerHex[0])
                 {
                     case '0':
-                        switch(intMSB)
+                        switch(intLSB)
                         {
                             case 0:                             //NullType
                                 return null;
@@ -277,10 +277,10 @@ namespace BPListParser
                                 return null;
                         }
                     case '1': //Int
-                        int xxxx = Convert.ToInt32(itemLength);
-                        int loopSize = (int)Math.Pow(2, xxxx);
+                        int intPower = Convert.ToInt32(itemLength);
+                        int intSize = (int)Math.Pow(2, intPower);
                         byte[] filler = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, filler, (8 - loopSize), loopSize);
+                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, filler, (8 - intSize), intSize);
                         Array.Reverse(filler);
                         itemLength = BitConverter.ToInt64(filler, 0);
                         return itemLength;
@@ -337,10 +337,10 @@ namespace BPListParser
                         Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, unicodeBytes, 0, (long)itemLength * 2);
                         return Encoding.BigEndianUnicode.GetString(unicodeBytes);
                     case '8':
-                        int xx = Convert.ToInt32(itemLength);
-                        int ext = (int)Math.Pow(2, xx);
+                        int uidPower = Convert.ToInt32(itemLength);
+                        int uidSize = (int)Math.Pow(2, uidPower);
                         byte[] fill = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, fill, (8 - ext), ext);
+                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, fill, (8 - uidSize), uidSize);
                         Array.Reverse(fill);
                         itemLength = BitConverter.ToInt64(fill, 0);
                         return new KeyValuePair<string, long>("UID", itemLength);
@@ -371,7 +371,7 @@ namespace BPListParser
                         {
                             return null;
                         }
-                        Dictionary<object, object> listOfObs = new Dictionary<object, object>();
+                        Dictionary<object, object> obsDictionary = new Dictionary<object, object>();
                         byte[] keysAndObjects = new byte[itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]];
                         Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, keysAndObjects, 0, itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]);
                         for (int i = 0; i < itemLength; i++)
@@ -390,10 +390,10 @@ namespace BPListParser
                             }
                             else
                             {
-                                listOfObs.Add(ProcessOffsetTable(keyIndex), ProcessOffsetTable(valIndex));
+                                obsDictionary.Add(ProcessOffsetTable(keyIndex), ProcessOffsetTable(valIndex));
                             }
                         }
-                        return listOfObs;
+                        return obsDictionary;
                 }
             }
             catch { }
@@ -421,17 +421,17 @@ namespace BPListParser
             string bpList = Encoding.ASCII.GetString(originalData, 0, 12);
             if (bpList.Contains("bplist00") || bpList.Contains("<?xml ve"))
             {
-                Assembly assembly3 = Assembly.LoadFrom("BPListParser.dll");
-                Type classType2 = assembly3.GetType("BPListParser.Class1");
-                object instance2 = Activator.CreateInstance(classType2);
+                Assembly plistAssembly = Assembly.LoadFrom("BPListParser.dll");
+                Type plistType = plistAssembly.GetType("BPListParser.Class1");
+                object plistInstance = Activator.CreateInstance(plistType);
                 if (originalData[0] == 0)
                 {
                     byte[] newData = new byte[originalData.Length - 4];
                     Array.Copy(originalData, 4, newData, 0, newData.Length);
                     originalData = newData;
                 }
-                classType2.GetMethod("ParseBPList").Invoke(instance2, new object[] { originalData, null, attemptProtobuf, showAlternateProto });
-                return classType2.GetMethod("ReturnEntireDictionary").Invoke(instance2, null);
+                plistType.GetMethod("ParseBPList").Invoke(plistInstance, new object[] { originalData, null, attemptProtobuf, showAlternateProto });
+                return plistType.GetMethod("ReturnEntireDictionary").Invoke(plistInstance, null);
             }
             //Anything else end up here: 
             else
@@ -525,15 +525,15 @@ namespace BPListParser
                             do
                             {
                                 lineCount++;
-                                string temp2String = "\n" + xmlLines[lineCount].ToString();
-                                if (temp2String.EndsWith("</string>"))
+                                string nextLine = "\n" + xmlLines[lineCount].ToString();
+                                if (nextLine.EndsWith("</string>"))
                                 {
-                                    tempString += temp2String.Substring(0, temp2String.Length - 9);
+                                    tempString += nextLine.Substring(0, nextLine.Length - 9);
                                     endOfString = true;
                                 }
                                 else
                                 {
-                                    tempString += temp2String;
+                                    tempString += nextLine;
                                 }
                             } while (endOfString == false);
                             tempDictionary.Add(keyString, tempString);
@@ -871,9 +871,9 @@ namespace BPListParser
                 {
                     return tempArray;
                 }
-                string ttag = tempLine.Substring(0, tempLine.IndexOf('>') + 1);
+                string tempTag = tempLine.Substring(0, tempLine.IndexOf('>') + 1);
                 
-                switch (ttag.Trim())
+                switch (tempTag.Trim())
                 {
                     case "<dict>":
                         tempArray.Add(CreateXMLDictionary(xmlLines[lineCount], expectedTabs));
@@ -923,18 +923,18 @@ namespace BPListParser
                         {
                             tagIndex = indexSpace;
                         }
-                        var customType2 = tempLine.Substring(1, tagIndex - 1);
-                        var rest2 = tempLine.Substring(1 + customType2.Length);
-                        if (!rest2.StartsWith(">"))
+                        var childType = tempLine.Substring(1, tagIndex - 1);
+                        var childRest = tempLine.Substring(1 + childType.Length);
+                        if (!childRest.StartsWith(">"))
                         {
-                            rest2 = rest2.Substring(1);
-                            var z = GetAttributesFromString(rest2);
+                            childRest = childRest.Substring(1);
+                            var z = GetAttributesFromString(childRest);
                             tempArray.Add(z);
                         }
                         else
                         {
                             Dictionary<string, object> customObject = new Dictionary<string, object>();
-                            customObject.Add(customType2, CreateCustomXMLArray(customType2, tabs));
+                            customObject.Add(childType, CreateCustomXMLArray(childType, tabs));
                             tempArray.Add(customObject);
                         }
                         lineCount++;
@@ -950,11 +950,11 @@ namespace BPListParser
             {
                 for (int index = 0; index < xmlString.Length; index++)
                 {
-                    string type = xmlString.Substring(index, xmlString.IndexOf('=', index) - index);
-                    index = index + type.Length + 2;
+                    string name = xmlString.Substring(index, xmlString.IndexOf('=', index) - index);
+                    index = index + name.Length + 2;
                     string value = xmlString.Substring(index, xmlString.IndexOf('"', index) - index);
                     index = index + value.Length + 1;
-                    attributes.Add(type, value);
+                    attributes.Add(name, value);
                 }
             }
             catch
