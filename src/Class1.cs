@@ -244,14 +244,14 @@ namespace BPListParser
                     if (intLSB > 14)
                     {
                         byte[] extendedOBJLength = new byte[1];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + 1, extendedOBJLength, 0, 1);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + 1, extendedOBJLength, 0, 1);
                         string tempString = extendedOBJLength[0].ToString("x").PadLeft(2, '0').ToUpper();
                         int lengthOfTotalExtension = (int)Char.GetNumericValue(tempString[1]);
 
                         offset = offset + 1;
                         int lengthOfCalculatedDataExtension = (int)Math.Pow(2, lengthOfTotalExtension);
                         byte[] lengthOfData = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, lengthOfData, (8 - lengthOfCalculatedDataExtension), lengthOfCalculatedDataExtension);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, lengthOfData, (8 - lengthOfCalculatedDataExtension), lengthOfCalculatedDataExtension);
                         Array.Reverse(lengthOfData);
                         itemLength = BitConverter.ToInt64(lengthOfData, 0);
                         offset = offset + lengthOfCalculatedDataExtension;
@@ -280,7 +280,7 @@ namespace BPListParser
                         int intPower = Convert.ToInt32(itemLength);
                         int intSize = (int)Math.Pow(2, intPower);
                         byte[] filler = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, filler, (8 - intSize), intSize);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, filler, (8 - intSize), intSize);
                         Array.Reverse(filler);
                         itemLength = BitConverter.ToInt64(filler, 0);
                         return itemLength;
@@ -288,21 +288,21 @@ namespace BPListParser
                         if (itemLength == 2)
                         {
                             byte[] floatData = new byte[4];
-                            Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, floatData, 0, 4);
+                            Array.Copy(fileContents, offsetTable[offsetPosition] + offset, floatData, 0, 4);
                             Array.Reverse(floatData);
                             return BitConverter.ToSingle(floatData, 0);
                         }
                         else if (itemLength == 3)
                         {
                             byte[] doubleData = new byte[8];
-                            Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, doubleData, 0, 8);
+                            Array.Copy(fileContents, offsetTable[offsetPosition] + offset, doubleData, 0, 8);
                             Array.Reverse(doubleData);
                             return BitConverter.ToDouble(doubleData, 0);
                         }
                         return null;
                     case '3': //Date
                         byte[] refData = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, refData, 0, 8);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, refData, 0, 8);
                         Array.Reverse(refData);
                         try
                         {
@@ -313,45 +313,45 @@ namespace BPListParser
                             return (new System.DateTime(1, 1, 1));
                         }
                     case '4': //data
-                        if (!FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength))
+                        if (!FitsInFile(offsetTable[offsetPosition] + offset, itemLength))
                         {
                             return null;
                         }
-                        byte[] cleanData = new byte[(long)itemLength];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, cleanData, 0, (long)itemLength);
+                        byte[] cleanData = new byte[itemLength];
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, cleanData, 0, itemLength);
                         return embeddedPList(cleanData);
                     case '5': //ascii
-                        if (!FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength))
+                        if (!FitsInFile(offsetTable[offsetPosition] + offset, itemLength))
                         {
                             return null;
                         }
-                        byte[] asciiChars = new byte[(long)itemLength];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, asciiChars, 0, (long)itemLength);
+                        byte[] asciiChars = new byte[itemLength];
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, asciiChars, 0, itemLength);
                         return Encoding.UTF8.GetString(asciiChars);
                     case '6': //Unicode
-                        if (!FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength * 2))
+                        if (!FitsInFile(offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile(offsetTable[offsetPosition] + offset, itemLength * 2))
                         {
                             return null;
                         }
-                        byte[] unicodeBytes = new byte[(long)itemLength * 2];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, unicodeBytes, 0, (long)itemLength * 2);
+                        byte[] unicodeBytes = new byte[itemLength * 2];
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, unicodeBytes, 0, itemLength * 2);
                         return Encoding.BigEndianUnicode.GetString(unicodeBytes);
                     case '8':
                         int uidPower = Convert.ToInt32(itemLength);
                         int uidSize = (int)Math.Pow(2, uidPower);
                         byte[] fill = new byte[8];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, fill, (8 - uidSize), uidSize);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, fill, (8 - uidSize), uidSize);
                         Array.Reverse(fill);
                         itemLength = BitConverter.ToInt64(fill, 0);
                         return new KeyValuePair<string, long>("UID", itemLength);
                     case 'A': //Array
-                        if (!FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength * (short)bpListObjectDetails["objectReferenceSize"]))
+                        if (!FitsInFile(offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile(offsetTable[offsetPosition] + offset, itemLength * (short)bpListObjectDetails["objectReferenceSize"]))
                         {
                             return null;
                         }
                         List<object> obsList = new List<object>();
                         byte[] offsetIndex = new byte[itemLength * (short)bpListObjectDetails["objectReferenceSize"]];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, offsetIndex, 0, itemLength * (short)bpListObjectDetails["objectReferenceSize"]);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, offsetIndex, 0, itemLength * (short)bpListObjectDetails["objectReferenceSize"]);
                         for (int i = 0; i < itemLength; i++)
                         {
                             byte[] convertData = new byte[(short)bpListObjectDetails["objectReferenceSize"]];
@@ -367,13 +367,13 @@ namespace BPListParser
                         }
                         return obsList;
                     case 'D': //Dictionary
-                        if (!FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile((long)offsetTable[offsetPosition] + offset, itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]))
+                        if (!FitsInFile(offsetTable[offsetPosition] + offset, itemLength) || !FitsInFile(offsetTable[offsetPosition] + offset, itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]))
                         {
                             return null;
                         }
                         Dictionary<object, object> obsDictionary = new Dictionary<object, object>();
                         byte[] keysAndObjects = new byte[itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]];
-                        Array.Copy(fileContents, (long)offsetTable[offsetPosition] + offset, keysAndObjects, 0, itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]);
+                        Array.Copy(fileContents, offsetTable[offsetPosition] + offset, keysAndObjects, 0, itemLength * 2 * (short)bpListObjectDetails["objectReferenceSize"]);
                         for (int i = 0; i < itemLength; i++)
                         {
                             byte[] keyOffset = new byte[(short)bpListObjectDetails["objectReferenceSize"]];
@@ -444,7 +444,7 @@ namespace BPListParser
 
                     try
                     {
-                        type.GetMethod("ParseProtobuf").Invoke(instance, new object[] { (object)originalData, null, showAlternateProto });
+                        type.GetMethod("ParseProtobuf").Invoke(instance, new object[] { originalData, null, showAlternateProto });
                         Dictionary<string, object> protoBufData = (Dictionary<string, object>)type.GetMethod("ReturnEntireDictionary").Invoke(instance, null);
                         if (protoBufData.Count > 0)
                         {
@@ -525,7 +525,7 @@ namespace BPListParser
                             do
                             {
                                 lineCount++;
-                                string nextLine = "\n" + xmlLines[lineCount].ToString();
+                                string nextLine = "\n" + xmlLines[lineCount];
                                 if (nextLine.EndsWith("</string>"))
                                 {
                                     tempString += nextLine.Substring(0, nextLine.Length - 9);
@@ -857,8 +857,7 @@ namespace BPListParser
             if (!rest.StartsWith(">"))
             {
                 rest = rest.Substring(1);
-                var x = GetAttributesFromString(rest);
-                tempArray.Add(x);
+                tempArray.Add(GetAttributesFromString(rest));
             }
             lineCount++;
 
@@ -928,8 +927,7 @@ namespace BPListParser
                         if (!childRest.StartsWith(">"))
                         {
                             childRest = childRest.Substring(1);
-                            var z = GetAttributesFromString(childRest);
-                            tempArray.Add(z);
+                            tempArray.Add(GetAttributesFromString(childRest));
                         }
                         else
                         {
