@@ -514,30 +514,7 @@ namespace BPListParser
                         lineCount++;
                         break;
                     case "<string>":
-                        if (tempLine.EndsWith("</string>"))
-                        {
-                            tempDictionary.Add(keyString, tempLine.Substring(8, tempLine.Length - 17));
-                        }
-                        else
-                        {
-                            string tempString = tempLine.Substring(8);
-                            bool endOfString = false;
-                            do
-                            {
-                                lineCount++;
-                                string nextLine = "\n" + xmlLines[lineCount];
-                                if (nextLine.EndsWith("</string>"))
-                                {
-                                    tempString += nextLine.Substring(0, nextLine.Length - 9);
-                                    endOfString = true;
-                                }
-                                else
-                                {
-                                    tempString += nextLine;
-                                }
-                            } while (endOfString == false);
-                            tempDictionary.Add(keyString, tempString);
-                        }
+                        tempDictionary.Add(keyString, CreateXMLString(tempLine));
                         lineCount++;
                         break;
                     case "<string/>":
